@@ -1,0 +1,12 @@
+namespace Calmezo
+{
+    using System;
+
+    public static class IntExtensions
+    {
+        public static TimeSpan Seconds(this int value)
+        {
+            return TimeSpan.FromSeconds(value);
+        }
+    }
+}
