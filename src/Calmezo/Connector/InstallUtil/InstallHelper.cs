@@ -47,9 +47,8 @@ namespace Calmezo.Connector.InstallUtil
 
         public static void SetInstallingFlagOn(string rootDirPath)
         {
-            // Invariant culture is written here so that TryParse can read it back; TryParse uses
-            // the current culture, so a culture change between the two calls can make the flag
-            // unreadable.
+            // Invariant culture is written here and read back by GetInstallingFlag, so the flag
+            // reads the same under every culture.
             var current = DateTime.Now.ToString(CultureInfo.InvariantCulture);
             var path = GetTemporaryInstallFlagFilePath(rootDirPath);
             File.WriteAllText(path, current);
@@ -80,7 +79,7 @@ namespace Calmezo.Connector.InstallUtil
             }
 
             DateTime flagValue;
-            if (DateTime.TryParse(flagRawValue, out flagValue))
+            if (DateTime.TryParse(flagRawValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out flagValue))
             {
                 return flagValue;
             }

@@ -55,8 +55,7 @@ namespace Calmezo.Connector.InstallUtil.AnyCpu
                     DoAction(ignoreErrors, () => StopProcesses(ignoreErrors, args));
                 }
 
-                // This check does not pass args, unlike the others.
-                var hasUnflag = CmdHelper.HasFlag(CmdArgUnflag);
+                var hasUnflag = CmdHelper.HasFlag(args, CmdArgUnflag);
                 if (hasUnflag)
                 {
                     operationFound = true;
@@ -128,7 +127,7 @@ namespace Calmezo.Connector.InstallUtil.AnyCpu
                                string.Format("\t{0}\t\t= sets (un/re)installing flag on", CmdArgFlag),
                                string.Format("\t{0}\t\t= sets (un/re)installing flag off", CmdArgUnflag),
                                string.Format("\t{0}\t\t= close or kill processes running in current directory and subdirectories", CmdArgStopProcesses),
-                               string.Format("\t{0}\t\t= semicolon separated PIDs which should be ignored when '{0}' is specified", CmdArgIgnoredPids),
+                               string.Format("\t{0}\t\t= semicolon separated PIDs which should be ignored when '{1}' is specified", CmdArgIgnoredPids, CmdArgStopProcesses),
                                string.Format("\t{0}\t\t= (optional) error/exceptions are ignored, the exit code will be always 0", CmdArgNoError),
                                string.Format("\t{0}\t\t= (optional) request attaching debuger", CmdArgDebug),
                                "",
