@@ -1,0 +1,4 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion(AssemblyVersionConstants.FullVersion)]
+[assembly: AssemblyFileVersion(AssemblyVersionConstants.FullVersion)]
