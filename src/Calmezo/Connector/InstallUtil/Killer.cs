@@ -2,6 +2,7 @@ namespace Calmezo.Connector.InstallUtil
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
@@ -47,7 +48,17 @@ namespace Calmezo.Connector.InstallUtil
                 closeTasks.Add(closeAction);
             }
 
-            var allTasksOk = Task.WaitAll(closeTasks.ToArray(), 60.Seconds());
+            bool allTasksOk;
+            try
+            {
+                allTasksOk = Task.WaitAll(closeTasks.ToArray(), 60.Seconds());
+            }
+            catch (AggregateException)
+            {
+                // A close task that faulted, e.g. because Kill was denied, is a failed close.
+                allTasksOk = false;
+            }
+
             if (allTasksOk)
             {
                 // WaitAll returning true alone is not enough, because a task can finish and still
@@ -114,7 +125,15 @@ namespace Calmezo.Connector.InstallUtil
 
         private bool IsAccessibleProcess(Process process)
         {
-            return process.IfDefined(p => !p.HasExited);
+            try
+            {
+                return process.IfDefined(p => !p.HasExited);
+            }
+            catch (Win32Exception)
+            {
+                // A process that can't be queried, such as a protected one, is left alone.
+                return false;
+            }
         }
 
         private bool IsProcessExcluded(Process process, DirectoryInfo rootDirInfo)
@@ -167,7 +186,19 @@ namespace Calmezo.Connector.InstallUtil
         {
             // Modules can only be listed for processes of matching bitness, which is why Program
             // relaunches itself as x86 and x64.
-            return p.Modules.Cast<ProcessModule>().Select(m => m.FileName).ToArray();
+            // A process whose modules can't be read, or that has just exited, gives null.
+            try
+            {
+                return p.Modules.Cast<ProcessModule>().Select(m => m.FileName).ToArray();
+            }
+            catch (Win32Exception)
+            {
+                return null;
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
 
     }

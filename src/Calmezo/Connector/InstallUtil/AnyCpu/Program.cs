@@ -304,6 +304,7 @@ namespace Calmezo.Connector.InstallUtil.AnyCpu
             prc.EnableRaisingEvents = true;
             prc.WaitForExit();
             var exitCode = prc.ExitCode;
+            prc.Dispose();
 
             return exitCode;
         }
