@@ -243,10 +243,10 @@ namespace Calmezo.Connector.InstallUtil.AnyCpu
 
             killer.RootDirectoryPath = GetStartDirPath();
 
-            var hasIgnoredPids = CmdHelper.GetValue(args, CmdArgIgnoredPids);
-            if (!hasIgnoredPids.IsEmptyOrWhitespace())
+            var ignoredPids = CmdHelper.GetValue(args, CmdArgIgnoredPids);
+            if (!ignoredPids.IsEmptyOrWhitespace())
             {
-                var idsStringArray = hasIgnoredPids.Split(new[] { ';' });
+                var idsStringArray = ignoredPids.Split(new[] { ';' });
                 // Entries that do not parse as numbers are dropped, so "1;x;3" becomes 1 and 3.
                 var idsIntArray = idsStringArray.Select(id => id.ToInt()).Where(n => n.HasValue).Select(n => n.Value).ToArray();
                 killer.IgnoredProcessIds = idsIntArray;
@@ -296,11 +296,11 @@ namespace Calmezo.Connector.InstallUtil.AnyCpu
             args2 = CmdHelper.RemoveFlag(args2, CmdArgFlag);
             args2 = CmdHelper.RemoveFlag(args2, CmdArgUnflag);
 
-            var arsStr = CmdHelper.ToString(args2);
+            var argsStr = CmdHelper.ToString(args2);
 
             // This blocks until the child exits. The child's exit code is returned but the callers
             // do not use it, so a failure in the child does not fail this run.
-            var prc = Process.Start(realExePath, arsStr);
+            var prc = Process.Start(realExePath, argsStr);
             prc.EnableRaisingEvents = true;
             prc.WaitForExit();
             var exitCode = prc.ExitCode;
