@@ -85,7 +85,7 @@ namespace Calmezo.Connector.InstallUtil
                 return true;
             }
 
-            var windowCloseOk = p.CloseMainWindow();
+            p.CloseMainWindow();
             if (p.HasExited)
             {
                 return true;
